@@ -1,0 +1,1 @@
+namespace CalviTor.Patch.Launcher.Wpf.Debug { public enum GameMockState { NotInstalled, Installed, UpdateAvailable } }
