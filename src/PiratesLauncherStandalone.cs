@@ -437,7 +437,7 @@ public static class IncrementalInstall
         // throws the verification message.
         for (int i = 0; i < 2; i++)
         {
-            FastDownload.Run(new Uri("https://s3.twcstorage.ru/YOUR_BUCKET_ID/download/" + Uri.EscapeDataString(file.file)), path,
+            FastDownload.Run(new Uri("https://storage.example/download/" + Uri.EscapeDataString(file.file)), path,
                 file.size, token, progress);
             string error = SafeInstall.Verify(path, file.size, file.sha256, token);
             if (error == null) return;
