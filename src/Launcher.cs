@@ -177,6 +177,8 @@ public static class SelfTest
         Extract_();
         InstallerChecks();
         IncrementalTests.Run(Ok);
+        DownloadTests.Run(Ok);
+        ReleaseTrustTests.Run(Ok);
         StartupChecks();
 
         Console.WriteLine(bad == 0 ? "ХОРОШО: всё сошлось" : "ПЛОХО: не сошлось " + bad);
