@@ -8,7 +8,7 @@ folder=$(cd "${1:-$here/site}" && pwd)
 cert=$here/cert
 if [ ! -f "$cert/site.pem" ]; then
   mkdir -p "$cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=game-site.example" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Pirates stand-in $(date +%s%N)" \
     -addext "subjectAltName=DNS:game-site.example,DNS:storage.example" \
     -keyout "$cert/site.key" -out "$cert/site.pem" 2>/dev/null
 fi
