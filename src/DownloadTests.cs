@@ -23,8 +23,7 @@ public static class DownloadTests {
       // 8 MiB is the smallest size that the transport splits into three ranges.
       byte[] data=new byte[8<<20]; new Random(7).NextBytes(data);
       int port; listener=Listen(out port);
-      HttpListener server=listener;
-      new Thread(delegate() { Serve(server,data); }){IsBackground=true}.Start();
+      new Thread(delegate() { Serve(listener,data); }){IsBackground=true}.Start();
       Uri uri=new Uri("http://localhost:"+port+"/download/Pirates-PC.zip");
 
       string whole=Path.Combine(temp,"ranges.zip");
@@ -41,7 +40,7 @@ public static class DownloadTests {
       ok("download: a Content-Range other than the one asked for is refused",failure is InvalidDataException && !File.Exists(wrong),failure==null?"no error":failure.GetType().Name);
 
       string resumed=Path.Combine(temp,"resumed.zip");
-      mode=Mode.Stall; served=0; release.Reset(); bool cancelled=false;
+      mode=Mode.Stall; release.Reset(); bool cancelled=false;
       using(var cancel=new CancellationTokenSource()) {
         // Cancels once a quarter of the file stands in the part files and the server stalls.
         new Thread(delegate() { for(int i=0;i<500 && Kept(resumed)<data.Length/4;i++) Thread.Sleep(20); cancel.Cancel(); release.Set(); }){IsBackground=true}.Start();
