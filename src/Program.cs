@@ -554,6 +554,7 @@ public class LauncherForm : Form {
             catch (Exception x) { MessageBox.Show(this, "Игра установлена, но ярлык создать не удалось: " + x.Message, "Ярлык", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         }
         ShowPath();
+        SetBuildLine(remote.build + (string.IsNullOrEmpty(remote.date) ? "" : "  (" + remote.date + ")"));
         Status("Готово: файлов " + files + ". Сборка " + localBuild + ".", Dim);
         // сперва поставили игру, потом обновляем сам лаунчер
         if(App.SelfUpdate(gameDir)) Close();
