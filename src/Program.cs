@@ -200,6 +200,11 @@ public class LauncherForm : Form {
                       + Environment.NewLine + "На сайте: " + remoteText;
     }
 
+    // The site's build as the build line shows it, with the manifest's date when it has one.
+    string SiteBuild() {
+        return remote.build + (string.IsNullOrEmpty(remote.date) ? "" : "  (" + remote.date + ")");
+    }
+
     void Status(string s, Color c) { lblStatus.ForeColor = c; lblStatus.Text = s; }
 
     void ShowNews(NewsItem[] items) {
@@ -297,7 +302,7 @@ public class LauncherForm : Form {
             remote = verified;
         } catch { remote = null; }
         if (remote == null || remote.pc == null || string.IsNullOrEmpty(remote.pc.file)) { OnVersionFailed(); return; }
-        SetBuildLine(remote.build + (string.IsNullOrEmpty(remote.date) ? "" : "  (" + remote.date + ")"));
+        SetBuildLine(SiteBuild());
         Ready();
     }
 
@@ -554,7 +559,7 @@ public class LauncherForm : Form {
             catch (Exception x) { MessageBox.Show(this, "Игра установлена, но ярлык создать не удалось: " + x.Message, "Ярлык", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         }
         ShowPath();
-        SetBuildLine(remote.build + (string.IsNullOrEmpty(remote.date) ? "" : "  (" + remote.date + ")"));
+        SetBuildLine(SiteBuild());
         Status("Готово: файлов " + files + ". Сборка " + localBuild + ".", Dim);
         // сперва поставили игру, потом обновляем сам лаунчер
         if(App.SelfUpdate(gameDir)) Close();
