@@ -3,7 +3,7 @@ using CalviTor.Patch.Core.Client.Localization;
 namespace CalviTor.Patch.Launcher.Wpf.Localization
 {
     /// <summary>
-    /// Belarusian text for the updater's progress and status messages. Every {0} and {1} is a
+    /// Russian text for the updater's progress and status messages. Every {0} and {1} is a
     /// composite-format placeholder. A translation must keep the same slots and add no unpaired
     /// brace, or formatting the string will throw.
     /// </summary>
@@ -13,59 +13,59 @@ namespace CalviTor.Patch.Launcher.Wpf.Localization
         /// The first slot comes before the second, as in the Spanish text, so both languages render
         /// the arguments in the same order.
         /// </summary>
-        public string UpdateDownloadingArchive => "Спампоўка патча {0} для {1}…";
+        public string UpdateDownloadingArchive => "Загрузка патча {0} для {1}…";
         /// <summary>
         /// The two arguments are joined by an underscore into one name. For example, "1.0" and
         /// "1.1" render as "1.0_1.1".
         /// </summary>
-        public string UpdateDownloadedArchive => "Спампаваны архіў патча {0}_{1}.";
-        public string UpdateDecompressingArchive => "Распакоўка патча з {0} па {1}…";
-        public string UpdateDecompressedArchive => "Распакаваны патч з {0} па {1}.";
-        public string UpdateUnchangedFile => "Нязменены файл: {0}";
-        public string UpdateProcessingNewFile => "Даданне новага файла: {0}";
-        public string UpdateProcessedNewFile => "Дададзены новы файл: {0}";
-        public string UpdateProcessingDeletedFile => "Выдаленне файла: {0}";
-        public string UpdateProcessedDeletedFile => "Выдалены файл: {0}";
-        public string UpdateProcessingUpdatedFile => "Абнаўленне файла: {0}";
-        public string UpdateProcessedUpdatedFile => "Абноўлены файл: {0}";
-        public string UpdateProcessingChangedAttributesFile => "Выпраўленне атрыбутаў файла: {0}";
-        public string UpdateProcessedChangedAttributesFile => "Выпраўленыя атрыбуты файла: {0}";
-        public string UpdateCheckedFile => "Праверана {0}";
-        public string UpdateFixedAttributes => "Выпраўленыя атрыбуты для {0}";
-        public string UpdateFixedMetadata => "Выпраўленыя метаданыя для {0}";
-        public string UpdateDownloadingFile => "Спампоўка {0}";
-        public string UpdateRepairedFile => "Адрамантавана {0}";
+        public string UpdateDownloadedArchive => "Загружен архив патча {0}_{1}.";
+        public string UpdateDecompressingArchive => "Распаковка патча с {0} по {1}…";
+        public string UpdateDecompressedArchive => "Распакован патч с {0} по {1}.";
+        public string UpdateUnchangedFile => "Неизменённый файл: {0}";
+        public string UpdateProcessingNewFile => "Добавление нового файла: {0}";
+        public string UpdateProcessedNewFile => "Добавлен новый файл: {0}";
+        public string UpdateProcessingDeletedFile => "Удаление файла: {0}";
+        public string UpdateProcessedDeletedFile => "Удалён файл: {0}";
+        public string UpdateProcessingUpdatedFile => "Обновление файла: {0}";
+        public string UpdateProcessedUpdatedFile => "Обновлён файл: {0}";
+        public string UpdateProcessingChangedAttributesFile => "Исправление атрибутов файла: {0}";
+        public string UpdateProcessedChangedAttributesFile => "Исправлены атрибуты файла: {0}";
+        public string UpdateCheckedFile => "Проверено {0}";
+        public string UpdateFixedAttributes => "Исправлены атрибуты для {0}";
+        public string UpdateFixedMetadata => "Исправлены метаданные для {0}";
+        public string UpdateDownloadingFile => "Загрузка {0}";
+        public string UpdateRepairedFile => "Восстановлено {0}";
         /// <summary>
         /// Strings from here on take no arguments, so braces in them would be literal only if no
         /// format call is applied.
         /// </summary>
-        public string CheckingForNetworkAvailability => "Праверка падключэння да сеткі…";
+        public string CheckingForNetworkAvailability => "Проверка подключения к сети…";
 
-        public string NotAvailableNetwork => "Сетка недаступная або сувязь нізкая/слабая... Праверце падключэнне!";
+        public string NotAvailableNetwork => "Сеть недоступна или связь низкая/слабая... Проверьте подключение!";
 
-        public string CheckingForServerAvailability => "Спроба звязацца з аддаленым серверам…";
+        public string CheckingForServerAvailability => "Попытка связаться с удалённым сервером…";
 
-        public string NotAvailableServers => "Нашы серверы не адказваюць... Пачакайце некалькі хвілін і паўтарыце спробу!";
+        public string NotAvailableServers => "Наши серверы не отвечают... Подождите несколько минут и повторите попытку!";
 
         /// <summary>
         /// Worded as a yes/no question, so it reads as a prompt to carry on without a log file.
         /// </summary>
-        public string LogsFileNotWritable => "Немагчыма запісаць у файл журналаў. Магчыма, Launcher не мае дастатковых прывілеяў. Усё роўна працягнуць?";
+        public string LogsFileNotWritable => "Невозможно записать в файл журналов. Возможно, у Launcher недостаточно привилегий. Всё равно продолжить?";
 
-        public string UpdateProcessProgressing => "Ідзе працэс абнаўлення…";
+        public string UpdateProcessProgressing => "Идёт процесс обновления…";
 
-        public string UpdateProcessCompleted => "Працэс абнаўлення паспяхова завершаны!";
+        public string UpdateProcessCompleted => "Процесс обновления успешно завершён!";
 
-        public string UpdateProcessFailed => "Збой працэсу абнаўлення!";
+        public string UpdateProcessFailed => "Сбой процесса обновления!";
 
-        public string UpdateRestartNeeded => "Неабходны перазапуск!";
+        public string UpdateRestartNeeded => "Необходим перезапуск!";
 
-        public string UpdateUnableToStartTargetApplication => "Працэс абнаўлення завершаны, але немагчыма запусціць мэтавае прыкладанне!";
+        public string UpdateUnableToStartTargetApplication => "Процесс обновления завершён, но невозможно запустить целевое приложение!";
 
-        public string CollectingIndexMetadata => "Збор метаданых з аддаленага сервера…";
+        public string CollectingIndexMetadata => "Сбор метаданных с удалённого сервера…";
 
-        public string CollectingCurrentBuildInfo => "Ідзе збор інфармацыі аб бягучай версіі…";
+        public string CollectingCurrentBuildInfo => "Идёт сбор информации о текущей версии…";
 
-        public string CalculatingPatchesShortestPath => "Разлік найкарацейшага шляху абнаўлення…";
+        public string CalculatingPatchesShortestPath => "Расчёт кратчайшего пути обновления…";
     }
 }

@@ -10,7 +10,7 @@ namespace CalviTor.Patch.Launcher.Wpf.Localization
     public class SpanishUpdaterLocalizedMessages : IUpdaterLocalizedMessages
     {
         /// <summary>
-        /// The version arguments keep the same order as in the Belarusian text, the first slot
+        /// The version arguments keep the same order as in the Russian text, the first slot
         /// before the second.
         /// </summary>
         public string UpdateDownloadingArchive => "Descargando el parche {0} a {1}…";
