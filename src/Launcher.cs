@@ -171,10 +171,10 @@ public static class SelfTest
         try { Console.OutputEncoding = Encoding.UTF8; } catch { }
         Console.WriteLine("Самопроверка лаунчера");
 
-        Json_();
-        Paths_();
-        Verify_();
-        Extract_();
+        JsonChecks();
+        PathChecks();
+        VerifyChecks();
+        ExtractChecks();
         InstallerChecks();
         IncrementalTests.Run(Ok);
         DownloadTests.Run(Ok);
@@ -210,7 +210,7 @@ public static class SelfTest
 
     // --- разбор ответов сервера -------------------------------------------
 
-    static void Json_()
+    static void JsonChecks()
     {
         string news = "{\"links\":{\"site\":\"https://s\",\"vk\":\"https://v\"}," +
                       "\"news\":[{\"date\":\"01.01.2026\",\"title\":\"Вышла\",\"text\":\"Кавычка \\\" и слэш \\\\ внутри\"}]}";
@@ -232,7 +232,7 @@ public static class SelfTest
 
     // --- где лежит игра ---------------------------------------------------
 
-    static void Paths_()
+    static void PathChecks()
     {
         string tmp = Temp();
         try
@@ -259,7 +259,7 @@ public static class SelfTest
     // Главная проверка, ради которой лаунчер вообще существует: повреждённый
     // или подменённый файл не должен считаться готовым.
 
-    static void Verify_()
+    static void VerifyChecks()
     {
         string tmp = Temp();
         try
@@ -280,7 +280,7 @@ public static class SelfTest
 
     // --- распаковка игры поверх папки --------------------------------------
 
-    static void Extract_()
+    static void ExtractChecks()
     {
         string tmp = Temp();
         try
