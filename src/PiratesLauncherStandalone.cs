@@ -127,7 +127,7 @@ public static class SafeInstall
             for (int i = 0; i <= stagedFiles.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
-                string source2 = i == stagedFiles.Count ? Path.Combine(stage, Inventory)
+                string staged = i == stagedFiles.Count ? Path.Combine(stage, Inventory)
                     : stagedFiles[i];
                 string dest = i == stagedFiles.Count ? oldInventory : Child(target, relatives[i]);
                 if (i == stagedFiles.Count) {
@@ -139,13 +139,13 @@ public static class SafeInstall
                         // when this package did not provide it.
                         if (File.Exists(skipPath) && !relatives.Contains(skip)) relatives.Add(skip);
                     }
-                    File.WriteAllLines(source2, relatives.ToArray());
+                    File.WriteAllLines(staged, relatives.ToArray());
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 var change = new Change { Path = dest, Backup = Path.Combine(backup, changes.Count.ToString()) };
                 changes.Add(change);
                 if (File.Exists(dest)) File.Move(dest, change.Backup);
-                File.Move(source2, dest);
+                File.Move(staged, dest);
                 change.Added = true;
                 if (committed != null) committed(i);
             }
