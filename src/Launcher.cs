@@ -424,7 +424,7 @@ internal static partial class DesktopLink
         ShellLink link = new ShellLink();
         try
         {
-            IShellLinkW shell = (IShellLinkW)(object)link;
+            IShellLinkW shell = (IShellLinkW)link;
             string target = Path.Combine(game, "PiratesLauncher.exe");
             if (!File.Exists(target))
             {
@@ -435,7 +435,7 @@ internal static partial class DesktopLink
             shell.SetDescription("Пираты: Кровь и золото");
             shell.SetIconLocation(Path.Combine(game, "Pirates.exe"), 0);
             shell.SetShowCmd(1);
-            ((System.Runtime.InteropServices.ComTypes.IPersistFile)(object)link).Save(Path.Combine(desktop, "Пираты — Кровь и золото.lnk"), true);
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(Path.Combine(desktop, "Пираты — Кровь и золото.lnk"), true);
         }
         finally
         {
