@@ -354,7 +354,7 @@ public static class IncrementalInstall
             // Entries aimed at .launcher-update or at the inventory are rejected because the
             // installer writes those paths itself.
             if (file.path.StartsWith(".launcher-update", StringComparison.OrdinalIgnoreCase) ||
-                file.path.Equals(".pirates-installed-files.txt", StringComparison.OrdinalIgnoreCase) ||
+                file.path.Equals(SafeInstall.Inventory, StringComparison.OrdinalIgnoreCase) ||
                 !seen.Add(file.path) || file.size < 0 || file.size > MaxExpanded || !HashValid(file.sha256) ||
                 file.blob == null || !ReleaseTrust.FileValid(file.blob.file, file.blob.size, file.blob.sha256, ".zip") ||
                 file.blob.file != "pcf-" + file.blob.sha256 + ".zip")
@@ -494,7 +494,7 @@ public static class IncrementalInstall
             var relatives = new List<string>();
             foreach (var file in index.files) { relatives.Add(file.path); desired.Add(SafeInstall.Child(target, file.path)); }
             var old = new List<string>();
-            string inventory = SafeInstall.Child(target, ".pirates-installed-files.txt");
+            string inventory = SafeInstall.Child(target, SafeInstall.Inventory);
             if (File.Exists(inventory)) foreach (string line in File.ReadAllLines(inventory))
             {
                 string path = SafeInstall.Child(target, line);
@@ -521,7 +521,7 @@ public static class IncrementalInstall
                 string src, dest;
                 if (i == installChanged.Count)
                 {
-                    src = Path.Combine(stage, ".pirates-installed-files.txt");
+                    src = Path.Combine(stage, SafeInstall.Inventory);
                     dest = inventory;
                     File.WriteAllLines(src, relatives.ToArray());
                 }
